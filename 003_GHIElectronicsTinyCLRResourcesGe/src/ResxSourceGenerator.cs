@@ -1,0 +1,228 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Immutable;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml.Linq;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.Text;
+
+namespace GHIElectronics.TinyCLR.Resources.Generator
+{
+    [Generator(LanguageNames.CSharp)]
+    public sealed class ResxSourceGenerator : IIncrementalGenerator
+    {
+        public void Initialize(IncrementalGeneratorInitializationContext context)
+        {
+            var files = context.AdditionalTextsProvider
+                .Where(a => a.Path.EndsWith(".resx", StringComparison.OrdinalIgnoreCase))
+                .Collect();
+
+            var combined = files.Combine(context.AnalyzerConfigOptionsProvider);
+
+            context.RegisterSourceOutput(combined, (spc, pair) =>
+            {
+                var texts = pair.Item1;
+                var opts = pair.Item2.GlobalOptions;
+                opts.TryGetValue("build_property.RootNamespace", out var rootNs);
+                opts.TryGetValue("build_property.ProjectDir", out var projectDir);
+                rootNs = string.IsNullOrEmpty(rootNs) ? "" : rootNs;
+
+                // Dedupe by resolved full path; don't let duplicates abort the whole build.
+                var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var emitted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+                foreach (var a in texts)
+                {
+                    string full;
+                    try { full = Path.GetFullPath(a.Path); } catch { full = a.Path; }
+                    if (!seen.Add(full))
+                        continue;
+
+                    var text = a.GetText(spc.CancellationToken);
+                    if (text == null)
+                        continue;
+
+                    List<Entry> entries;
+                    try { entries = Parse(text.ToString(), out _); }
+                    catch { continue; }
+
+                    // Drop files with no usable entries so we don't emit an empty class.
+                    if (entries.Count == 0)
+                        continue;
+
+                    var (nsPart, className) = ComputeName(a.Path, projectDir ?? "", rootNs);
+                    var code = Emit(nsPart, className, entries);
+
+                    string fileName = (nsPart + "." + className).Replace('.', '_') + ".g.cs";
+                    int n = 1;
+                    while (!emitted.Add(fileName))
+                        fileName = (nsPart + "." + className).Replace('.', '_') + "_" + (n++) + ".g.cs";
+
+                    spc.AddSource(fileName, SourceText.From(code, Encoding.UTF8));
+                }
+            });
+        }
+
+        private static (string ns, string className) ComputeName(string resxPath, string projectDir, string rootNs)
+        {
+            var className = Path.GetFileNameWithoutExtension(resxPath);
+            string ns = rootNs;
+            try
+            {
+                if (!string.IsNullOrEmpty(projectDir))
+                {
+                    var full = Path.GetFullPath(resxPath);
+                    var proj = Path.GetFullPath(projectDir).TrimEnd('\\', '/');
+                    if (full.StartsWith(proj, StringComparison.OrdinalIgnoreCase))
+                    {
+                        var rel = full.Substring(proj.Length).TrimStart('\\', '/');
+                        var dir = Path.GetDirectoryName(rel) ?? "";
+                        if (dir.Length > 0)
+                        {
+                            var relNs = dir.Replace('\\', '.').Replace('/', '.');
+                            ns = ns.Length > 0 ? ns + "." + relNs : relNs;
+                        }
+                    }
+                }
+            }
+            catch { }
+            return (ns, className);
+        }
+
+        private sealed class Entry
+        {
+            public string Name = "";
+            public Kind Kind;
+        }
+
+        private enum Kind { String, Bytes, Bitmap, Skip }
+
+        private static List<Entry> Parse(string xml, out bool hasBitmap)
+        {
+            hasBitmap = false;
+            var doc = XDocument.Parse(xml);
+            var list = new List<Entry>();
+            foreach (var d in doc.Root?.Elements("data") ?? Enumerable.Empty<XElement>())
+            {
+                var name = (string?)d.Attribute("name");
+                if (string.IsNullOrEmpty(name)) continue;
+                var type = (string?)d.Attribute("type") ?? "";
+                var mimetype = (string?)d.Attribute("mimetype") ?? "";
+                var value = d.Element("value")?.Value ?? "";
+
+                var kind = Classify(type, mimetype, value);
+                if (kind == Kind.Skip) continue;
+                if (kind == Kind.Bitmap) hasBitmap = true;
+
+                list.Add(new Entry { Name = name, Kind = kind });
+            }
+            return list;
+        }
+
+        private static Kind Classify(string type, string mimetype, string value)
+        {
+            if (type.StartsWith("System.Resources.ResXFileRef", StringComparison.Ordinal))
+            {
+                // value = "filename;System.Type, System.Private.CoreLib, ..."
+                int semi = value.IndexOf(';');
+                string t = semi >= 0 ? value.Substring(semi + 1) : value;
+                int comma = t.IndexOf(',');
+                if (comma >= 0) t = t.Substring(0, comma);
+                t = t.Trim();
+                if (t == "System.Drawing.Bitmap") return Kind.Bitmap;
+                if (t == "System.Byte[]") return Kind.Bytes;
+                if (t == "System.String") return Kind.String;
+                return Kind.Skip;
+            }
+            if (!string.IsNullOrEmpty(mimetype))
+            {
+                if (type.StartsWith("System.Drawing.Bitmap", StringComparison.Ordinal)) return Kind.Bitmap;
+                return Kind.Skip;
+            }
+            if (string.IsNullOrEmpty(type) || type.StartsWith("System.String", StringComparison.Ordinal))
+                return Kind.String;
+            return Kind.Skip;
+        }
+
+        // Stable 16-bit id derived from the resource name; used as the enum value.
+        private static short GenerateId(string s)
+        {
+            int num = 352654597;
+            int num2 = num;
+            int num3 = s.Length;
+            int i = 0;
+            while (i < num3)
+            {
+                char c = s[i];
+                if ((i & 1) == 0)
+                    num = (num << 5) + num ^ (int)c;
+                else
+                    num2 = (num2 << 5) + num2 ^ (int)c;
+                i++;
+            }
+            int num4 = num + num2 * 1566083941;
+            return (short)((short)(num4 >> 16) ^ (short)num4);
+        }
+
+        private static string Emit(string ns, string className, List<Entry> entries)
+        {
+            var sb = new StringBuilder();
+            sb.AppendLine("// <auto-generated/> TinyCLR resources (source-generated)");
+            sb.AppendLine("#pragma warning disable");
+            sb.AppendLine("namespace " + ns + " {");
+            sb.AppendLine("    internal partial class " + className + " {");
+            sb.AppendLine("        private static System.Resources.ResourceManager manager;");
+            sb.AppendLine("        internal static System.Resources.ResourceManager ResourceManager {");
+            sb.AppendLine("            get {");
+            sb.AppendLine("                if (" + className + ".manager == null)");
+            sb.AppendLine("                    " + className + ".manager = new System.Resources.ResourceManager(\"" + ns + "." + className + "\", typeof(" + className + ").Assembly);");
+            sb.AppendLine("                return " + className + ".manager;");
+            sb.AppendLine("            }");
+            sb.AppendLine("        }");
+
+            EmitKind(sb, className, entries, Kind.String, "StringResources", "string", "GetString", "string");
+            EmitKind(sb, className, entries, Kind.Bytes, "BinaryResources", "byte[]", "GetBytes", "byte[]");
+            EmitKind(sb, className, entries, Kind.Bitmap, "BitmapResources", "System.Drawing.Bitmap", "GetBitmap", "System.Drawing.Bitmap");
+
+            sb.AppendLine("    }");
+            sb.AppendLine("}");
+            return sb.ToString();
+        }
+
+        private static void EmitKind(StringBuilder sb, string className, List<Entry> entries, Kind kind, string enumName, string retType, string method, string castType)
+        {
+            var list = entries.Where(e => e.Kind == kind).ToList();
+            if (list.Count == 0) return;
+
+            sb.AppendLine("        internal static " + retType + " " + method + "(" + className + "." + enumName + " id) {");
+            sb.AppendLine("            try {");
+            sb.AppendLine("                var __rm = ResourceManager;");
+            sb.AppendLine("                var __t = typeof(System.Resources.ResourceManager);");
+            // Look up ResourceManager.GetObject(short), falling back to GetObject(string), via reflection.
+            sb.AppendLine("                var __short = __t.GetMethod(\"GetObject\", new System.Type[] { typeof(short) });");
+            sb.AppendLine("                if (__short != null) return (" + castType + ")(__short.Invoke(__rm, new object[] { (short)id }));");
+            sb.AppendLine("                var __str = __t.GetMethod(\"GetObject\", new System.Type[] { typeof(string) });");
+            sb.AppendLine("                if (__str != null) return (" + castType + ")(__str.Invoke(__rm, new object[] { id.ToString() }));");
+            sb.AppendLine("            }");
+            sb.AppendLine("            catch { }");
+            sb.AppendLine("            return default(" + castType + ");");
+            sb.AppendLine("        }");
+
+            sb.AppendLine("        [System.SerializableAttribute()]");
+            sb.AppendLine("        internal enum " + enumName + " : short {");
+            foreach (var e in list)
+            {
+                string nameRef = Sanitize(e.Name);
+                sb.AppendLine("            " + nameRef + " = " + GenerateId(nameRef).ToString() + ",");
+            }
+            sb.AppendLine("        }");
+        }
+
+        private static string Sanitize(string name)
+        {
+            return name.Replace('.', '_');
+        }
+    }
+}
