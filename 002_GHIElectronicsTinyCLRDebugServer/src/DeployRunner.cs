@@ -55,12 +55,7 @@ namespace GHIElectronics.TinyCLR.DebugServer
 
             try
             {
-                MFPortDefinition port;
-                // Any transport other than "serial", in any letter case, is treated as USB.
-                if (string.Equals(transport, "serial", StringComparison.OrdinalIgnoreCase))
-                    port = new MFSerialPort(SerialPortNaming.ToLogicalComName(device), SerialPortNaming.ToPhysicalPortPath(device));
-                else
-                    port = new MFUsbPort(device);
+                MFPortDefinition port = CreatePort(device, transport);
 
                 Console.Error.WriteLine($"Connecting to device: {device}");
 
@@ -100,6 +95,17 @@ namespace GHIElectronics.TinyCLR.DebugServer
                 Console.Error.WriteLine($"Deploy failed: {ex.Message}");
                 return 1;
             }
+        }
+
+        /// <summary>
+        /// The port a board is connected through; also used to list a board's assemblies.
+        /// </summary>
+        internal static MFPortDefinition CreatePort(string device, string transport)
+        {
+            // Any transport other than "serial", in any letter case, is treated as USB.
+            if (string.Equals(transport, "serial", StringComparison.OrdinalIgnoreCase))
+                return new MFSerialPort(SerialPortNaming.ToLogicalComName(device), SerialPortNaming.ToPhysicalPortPath(device));
+            return new MFUsbPort(device);
         }
     }
 }

@@ -7,6 +7,7 @@ using System.Text;
 using System.Xml.Linq;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.Text;
+using static GHIElectronics.TinyCLR.Resources.Generator.ResxEntryRules;
 
 namespace GHIElectronics.TinyCLR.Resources.Generator
 {
@@ -97,8 +98,6 @@ namespace GHIElectronics.TinyCLR.Resources.Generator
             public Kind Kind;
         }
 
-        private enum Kind { String, Bytes, Bitmap, Skip }
-
         private static List<Entry> Parse(string xml, out bool hasBitmap)
         {
             hasBitmap = false;
@@ -119,51 +118,6 @@ namespace GHIElectronics.TinyCLR.Resources.Generator
                 list.Add(new Entry { Name = name, Kind = kind });
             }
             return list;
-        }
-
-        private static Kind Classify(string type, string mimetype, string value)
-        {
-            if (type.StartsWith("System.Resources.ResXFileRef", StringComparison.Ordinal))
-            {
-                // value = "filename;System.Type, System.Private.CoreLib, ..."
-                int semi = value.IndexOf(';');
-                string t = semi >= 0 ? value.Substring(semi + 1) : value;
-                int comma = t.IndexOf(',');
-                if (comma >= 0) t = t.Substring(0, comma);
-                t = t.Trim();
-                if (t == "System.Drawing.Bitmap") return Kind.Bitmap;
-                if (t == "System.Byte[]") return Kind.Bytes;
-                if (t == "System.String") return Kind.String;
-                return Kind.Skip;
-            }
-            if (!string.IsNullOrEmpty(mimetype))
-            {
-                if (type.StartsWith("System.Drawing.Bitmap", StringComparison.Ordinal)) return Kind.Bitmap;
-                return Kind.Skip;
-            }
-            if (string.IsNullOrEmpty(type) || type.StartsWith("System.String", StringComparison.Ordinal))
-                return Kind.String;
-            return Kind.Skip;
-        }
-
-        // Stable 16-bit id derived from the resource name; used as the enum value.
-        private static short GenerateId(string s)
-        {
-            int num = 352654597;
-            int num2 = num;
-            int num3 = s.Length;
-            int i = 0;
-            while (i < num3)
-            {
-                char c = s[i];
-                if ((i & 1) == 0)
-                    num = (num << 5) + num ^ (int)c;
-                else
-                    num2 = (num2 << 5) + num2 ^ (int)c;
-                i++;
-            }
-            int num4 = num + num2 * 1566083941;
-            return (short)((short)(num4 >> 16) ^ (short)num4);
         }
 
         private static string Emit(string ns, string className, List<Entry> entries)
@@ -218,11 +172,6 @@ namespace GHIElectronics.TinyCLR.Resources.Generator
                 sb.AppendLine("            " + nameRef + " = " + GenerateId(nameRef).ToString() + ",");
             }
             sb.AppendLine("        }");
-        }
-
-        private static string Sanitize(string name)
-        {
-            return name.Replace('.', '_');
         }
     }
 }

@@ -1,0 +1,61 @@
+using System;
+
+namespace GHIElectronics.TinyCLR.Resources.Generator
+{
+    // Which .resx entries become resources, and their ids; shared with TinyResGen, so the
+    // enum values emitted here address the resources it writes.
+    internal static class ResxEntryRules
+    {
+        internal enum Kind { String, Bytes, Bitmap, Skip }
+
+        internal static Kind Classify(string type, string mimetype, string value)
+        {
+            if (type.StartsWith("System.Resources.ResXFileRef", StringComparison.Ordinal))
+            {
+                // value = "filename;System.Type, System.Private.CoreLib, ..."
+                int semi = value.IndexOf(';');
+                string t = semi >= 0 ? value.Substring(semi + 1) : value;
+                int comma = t.IndexOf(',');
+                if (comma >= 0) t = t.Substring(0, comma);
+                t = t.Trim();
+                if (t == "System.Drawing.Bitmap") return Kind.Bitmap;
+                if (t == "System.Byte[]") return Kind.Bytes;
+                if (t == "System.String") return Kind.String;
+                return Kind.Skip;
+            }
+            if (!string.IsNullOrEmpty(mimetype))
+            {
+                if (type.StartsWith("System.Drawing.Bitmap", StringComparison.Ordinal)) return Kind.Bitmap;
+                return Kind.Skip;
+            }
+            if (string.IsNullOrEmpty(type) || type.StartsWith("System.String", StringComparison.Ordinal))
+                return Kind.String;
+            return Kind.Skip;
+        }
+
+        // Stable 16-bit id derived from the resource name; used as the enum value.
+        internal static short GenerateId(string s)
+        {
+            int num = 352654597;
+            int num2 = num;
+            int num3 = s.Length;
+            int i = 0;
+            while (i < num3)
+            {
+                char c = s[i];
+                if ((i & 1) == 0)
+                    num = (num << 5) + num ^ (int)c;
+                else
+                    num2 = (num2 << 5) + num2 ^ (int)c;
+                i++;
+            }
+            int num4 = num + num2 * 1566083941;
+            return (short)((short)(num4 >> 16) ^ (short)num4);
+        }
+
+        internal static string Sanitize(string name)
+        {
+            return name.Replace('.', '_');
+        }
+    }
+}
