@@ -32,7 +32,7 @@ namespace GHIElectronics.TinyCLR.VisualStudio.ProjectSystem
             {
                 try
                 {
-                    File.WriteAllBytes(outputFiles[i], Convert(resxFiles[i]));
+                    File.WriteAllBytes(outputFiles[i], ToTinyResources(resxFiles[i]));
                 }
                 catch (Exception ex)
                 {
@@ -42,7 +42,7 @@ namespace GHIElectronics.TinyCLR.VisualStudio.ProjectSystem
             }
         }
 
-        private static byte[] Convert(string resxFile)
+        private static byte[] ToTinyResources(string resxFile)
         {
             var doc = XDocument.Load(resxFile);
             string dir = Path.GetDirectoryName(Path.GetFullPath(resxFile));
@@ -96,7 +96,7 @@ namespace GHIElectronics.TinyCLR.VisualStudio.ProjectSystem
             }
             else
             {
-                bytes = kind == Kind.String ? Encoding.UTF8.GetBytes(value) : System.Convert.FromBase64String(value);
+                bytes = kind == Kind.String ? Encoding.UTF8.GetBytes(value) : Convert.FromBase64String(value);
             }
 
             switch (kind)
