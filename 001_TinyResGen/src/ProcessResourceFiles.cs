@@ -53,13 +53,14 @@ namespace GHIElectronics.TinyCLR.VisualStudio.ProjectSystem
                 var name = (string)d.Attribute("name");
                 if (string.IsNullOrEmpty(name)) continue;
                 var type = (string)d.Attribute("type") ?? "";
-                var kind = Classify(type, (string)d.Attribute("mimetype") ?? "", d.Element("value")?.Value ?? "");
+                var value = d.Element("value")?.Value ?? "";
+                var kind = Classify(type, (string)d.Attribute("mimetype") ?? "", value);
                 if (kind == Kind.Skip) continue;
 
                 short id = GenerateId(Sanitize(name));
                 if (resources.ContainsKey(id))
                     throw new InvalidDataException("resource '" + name + "' has the same id (" + id + ") as another");
-                resources.Add(id, ReadData(d, type, kind, dir));
+                resources.Add(id, ReadData(value, type, kind, dir));
             }
 
             using var ms = new MemoryStream();
@@ -81,9 +82,8 @@ namespace GHIElectronics.TinyCLR.VisualStudio.ProjectSystem
             return ms.ToArray();
         }
 
-        private static (byte Kind, byte[] Data) ReadData(XElement d, string type, Kind kind, string dir)
+        private static (byte Kind, byte[] Data) ReadData(string value, string type, Kind kind, string dir)
         {
-            string value = d.Element("value")?.Value ?? "";
             byte[] bytes;
             if (type.StartsWith("System.Resources.ResXFileRef", StringComparison.Ordinal))
             {
