@@ -81,6 +81,7 @@ namespace TinyResGen.Tests
         public void FailuresGiveExitCodesAndNoOutput()
         {
             string output = Path.Combine(_dir, "bad.tinyresources");
+            File.WriteAllText(output, "left by an earlier build");
             Assert.Equal(1, Run(Resx("pic.png"), output));
             Assert.False(File.Exists(output));
 

@@ -32,23 +32,26 @@ namespace GHIElectronics.TinyCLR.Resources.Generator.Tests
         {
             private readonly Dictionary<string, string> _values = new Dictionary<string, string>
             {
-                ["build_property.RootNamespace"] = "App",
                 ["build_property.ProjectDir"] = "/proj/",
             };
+
+            public GlobalOptions(string rootNamespace) => _values["build_property.RootNamespace"] = rootNamespace;
 
             public override bool TryGetValue(string key, out string value) => _values.TryGetValue(key, out value);
         }
 
         private sealed class OptionsProvider : AnalyzerConfigOptionsProvider
         {
-            public override AnalyzerConfigOptions GlobalOptions { get; } = new GlobalOptions();
+            public OptionsProvider(string rootNamespace) => GlobalOptions = new GlobalOptions(rootNamespace);
+
+            public override AnalyzerConfigOptions GlobalOptions { get; }
             public override AnalyzerConfigOptions GetOptions(SyntaxTree tree) => GlobalOptions;
             public override AnalyzerConfigOptions GetOptions(AdditionalText textFile) => GlobalOptions;
         }
 
-        private static string[] Generate(params AdditionalText[] texts)
+        private static string[] Generate(string rootNamespace, params AdditionalText[] texts)
         {
-            var driver = CSharpGeneratorDriver.Create(new[] { new ResxSourceGenerator().AsSourceGenerator() }, texts, optionsProvider: new OptionsProvider());
+            var driver = CSharpGeneratorDriver.Create(new[] { new ResxSourceGenerator().AsSourceGenerator() }, texts, optionsProvider: new OptionsProvider(rootNamespace));
             var result = driver.RunGenerators(CSharpCompilation.Create("test")).GetRunResult();
             return result.GeneratedTrees.Select(t => t.ToString()).ToArray();
         }
@@ -63,7 +66,7 @@ namespace GHIElectronics.TinyCLR.Resources.Generator.Tests
         [Fact]
         public void EmitsResourceClass()
         {
-            string code = Generate(new ResxText("/proj/Res/Strings.resx", Resx)).Single();
+            string code = Generate("App", new ResxText("/proj/Res/Strings.resx", Resx)).Single();
 
             Assert.Contains("namespace App.Res {", code);
             Assert.Contains("new System.Resources.ResourceManager(\"App.Res.Strings\", typeof(Strings).Assembly)", code);
@@ -77,10 +80,19 @@ namespace GHIElectronics.TinyCLR.Resources.Generator.Tests
         }
 
         [Fact]
+        public void EmitsGlobalClassWithoutRootNamespace()
+        {
+            string code = Generate("", new ResxText("/proj/Strings.resx", Resx)).Single();
+
+            Assert.Empty(CSharpSyntaxTree.ParseText(code).GetDiagnostics());
+            Assert.Contains("new System.Resources.ResourceManager(\"Strings\", typeof(Strings).Assembly)", code);
+        }
+
+        [Fact]
         public void SkipsEmptyAndRepeatedFiles()
         {
-            Assert.Empty(Generate(new ResxText("/proj/Empty.resx", @"<root><data name=""Count"" type=""System.Int32, mscorlib""><value>4</value></data></root>")));
-            Assert.Single(Generate(new ResxText("/proj/Strings.resx", Resx), new ResxText("/proj/Strings.resx", Resx)));
+            Assert.Empty(Generate("App", new ResxText("/proj/Empty.resx", @"<root><data name=""Count"" type=""System.Int32, mscorlib""><value>4</value></data></root>")));
+            Assert.Single(Generate("App", new ResxText("/proj/Strings.resx", Resx), new ResxText("/proj/Strings.resx", Resx)));
         }
     }
 }
