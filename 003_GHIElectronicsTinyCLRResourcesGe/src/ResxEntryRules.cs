@@ -36,21 +36,20 @@ namespace GHIElectronics.TinyCLR.Resources.Generator
         // Stable 16-bit id derived from the resource name; used as the enum value.
         internal static short GenerateId(string s)
         {
-            int num = 352654597;
-            int num2 = num;
-            int num3 = s.Length;
+            int hash1 = 352654597;
+            int hash2 = hash1;
             int i = 0;
-            while (i < num3)
+            while (i < s.Length)
             {
                 char c = s[i];
                 if ((i & 1) == 0)
-                    num = (num << 5) + num ^ (int)c;
+                    hash1 = (hash1 << 5) + hash1 ^ c;
                 else
-                    num2 = (num2 << 5) + num2 ^ (int)c;
+                    hash2 = (hash2 << 5) + hash2 ^ c;
                 i++;
             }
-            int num4 = num + num2 * 1566083941;
-            return (short)((short)(num4 >> 16) ^ (short)num4);
+            int hash = hash1 + hash2 * 1566083941;
+            return (short)(hash >> 16 ^ hash);
         }
 
         internal static string Sanitize(string name)

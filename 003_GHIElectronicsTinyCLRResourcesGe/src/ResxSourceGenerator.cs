@@ -174,7 +174,7 @@ namespace GHIElectronics.TinyCLR.Resources.Generator
             foreach (var e in list)
             {
                 string nameRef = Sanitize(e.Name);
-                sb.AppendLine("            " + nameRef + " = " + GenerateId(nameRef).ToString() + ",");
+                sb.AppendLine("            " + nameRef + " = " + GenerateId(nameRef) + ",");
             }
             sb.AppendLine("        }");
         }
