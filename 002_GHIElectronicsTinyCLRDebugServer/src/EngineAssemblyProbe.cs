@@ -38,10 +38,9 @@ namespace GHIElectronics.TinyCLR.DebugServer
             object reply;
             try
             {
-                // Debugging_TypeSys_Assemblies command id
                 reply = sync.Invoke(
                     engine,
-                    new object[] { 0x00020040u, 0u, probe });
+                    new object[] { c_Debugging_TypeSys_Assemblies, 0u, probe });
             }
             catch
             {
@@ -53,13 +52,13 @@ namespace GHIElectronics.TinyCLR.DebugServer
 
             // The payload is read by property name, since the reply type is only known at runtime.
             var payload = reply.GetType().GetProperty("Payload")?.GetValue(reply);
-            if (!(payload is Debugging_TypeSys_Assemblies.Reply truthReply) || truthReply.m_data is null || truthReply.m_data.Length == 0)
+            if (!(payload is Debugging_TypeSys_Assemblies.Reply assembliesReply) || assembliesReply.m_data is null || assembliesReply.m_data.Length == 0)
                 return null;
 
-            var rows = new Debugging_Resolve_Assembly[truthReply.m_data.Length];
-            for (var i = 0; i < truthReply.m_data.Length; i++)
+            var rows = new Debugging_Resolve_Assembly[assembliesReply.m_data.Length];
+            for (var i = 0; i < assembliesReply.m_data.Length; i++)
             {
-                var assemblyIdx = truthReply.m_data[i];
+                var assemblyIdx = assembliesReply.m_data[i];
                 rows[i] = new Debugging_Resolve_Assembly
                 {
                     m_idx = assemblyIdx,
