@@ -289,25 +289,24 @@ namespace GHIElectronics.TinyCLR.DebugServer
                     return false;
 
                 spStarts.Sort();
-                uint clrInLine0 = spStarts[0];
-                uint clrInLine1 = spStarts[spStarts.Count - 1];
+                uint clrFirstInLine = spStarts[0];
+                uint clrLastInLine = spStarts[spStarts.Count - 1];
                 // If no later sequence point exists, the end defaults to one CLR byte past the
                 // last start. The probe below then widens it.
-                uint clrAfterLine = clrInLine1 + 1;
+                uint clrAfterLine = clrLastInLine + 1;
                 foreach (SequencePoint sp in m.SequencePoints)
                 {
                     if (sp.IsHidden)
                         continue;
-                    if (sp.CLRILOffset > clrInLine1)
+                    if (sp.CLRILOffset > clrLastInLine)
                     {
                         clrAfterLine = sp.CLRILOffset;
                         break;
                     }
                 }
 
-                uint tinyClrStart = MapCLRToTinyCLR(m.ILMap, clrInLine0);
-                uint tinyClrAfterLine = MapCLRToTinyCLR(m.ILMap, clrAfterLine);
-                uint tinyClrEnd = tinyClrAfterLine;
+                uint tinyClrStart = MapCLRToTinyCLR(m.ILMap, clrFirstInLine);
+                uint tinyClrEnd = MapCLRToTinyCLR(m.ILMap, clrAfterLine);
 
                 // Extrapolation can map the end at or before the start. Forcing at least one byte
                 // keeps the range non-empty before probing.
@@ -411,8 +410,8 @@ namespace GHIElectronics.TinyCLR.DebugServer
                 if (rangeEndExclusive <= rangeStart)
                     rangeEndExclusive = rangeStart + 1;
 
-                const int probeSpan = 32;
-                for (uint p = ipCLR + 1, n = ipCLR + (uint)probeSpan; rangeEndExclusive <= rangeStart + 1 && p < n; p++)
+                const uint probeSpan = 32u;
+                for (uint p = ipCLR + 1, n = ipCLR + probeSpan; rangeEndExclusive <= rangeStart + 1 && p < n; p++)
                     rangeEndExclusive = MapCLRToTinyCLR(m.ILMap, p + 1);
 
                 if (rangeEndExclusive <= rangeStart)
@@ -453,8 +452,8 @@ namespace GHIElectronics.TinyCLR.DebugServer
 
             uint tinyclrMethodToken = TinyClrMethodTokenFromDeviceMd(tinyclrMethodTokenOrPackedMd);
             string normDbg = NormalizeDebuggerSourceFile(sourceFile);
-            string base0 = Path.GetFileName(normDbg);
-            if (string.IsNullOrEmpty(base0))
+            string fileName = Path.GetFileName(normDbg);
+            if (string.IsNullOrEmpty(fileName))
                 return false;
             bool pathRooted = Path.IsPathRooted(normDbg);
             foreach (MethodSymbols m in _methods)
@@ -472,7 +471,7 @@ namespace GHIElectronics.TinyCLR.DebugServer
                         return true;
                     }
 
-                    if (sp.SourceFile.EndsWith(base0, StringComparison.OrdinalIgnoreCase))
+                    if (sp.SourceFile.EndsWith(fileName, StringComparison.OrdinalIgnoreCase))
                         return true;
                 }
             }
@@ -733,8 +732,7 @@ namespace GHIElectronics.TinyCLR.DebugServer
                     if (!IsPortablePdb(pdbFile))
                     {
                         store._assembliesSkippedNonPortablePdb++;
-                        string warn = $"[DAP] Skipping non-portable PDB: {Path.GetFileName(pdbFile)} (set <DebugType>portable</DebugType> and rebuild).";
-                        Console.Error.WriteLine(warn);
+                        Console.Error.WriteLine($"[DAP] Skipping non-portable PDB: {Path.GetFileName(pdbFile)} (set <DebugType>portable</DebugType> and rebuild).");
                         Log("Skipping non-portable PDB: " + pdbFile);
                         continue;
                     }
@@ -972,7 +970,7 @@ namespace GHIElectronics.TinyCLR.DebugServer
             if (seqPoints.Count == 0)
                 return;
 
-            MethodSymbols sym = new MethodSymbols
+            _methods.Add(new MethodSymbols
             {
                 AssemblyName = assemblyName,
                 CLRMethodToken = clrToken,
@@ -983,8 +981,7 @@ namespace GHIElectronics.TinyCLR.DebugServer
                 ParameterNames = parameterNames,
                 DeclaringTypeClrToken = declaringTypeClrToken,
                 IsStatic = isStatic
-            };
-            _methods.Add(sym);
+            });
         }
 
         /// <summary>
