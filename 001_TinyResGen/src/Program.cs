@@ -39,8 +39,7 @@ namespace TinyResGen
                 if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                     Directory.CreateDirectory(dir);
 
-                ProcessResourceFiles pr = new ProcessResourceFiles();
-                pr.Run(new[] { resx }, new[] { output });
+                new ProcessResourceFiles().Run(new[] { resx }, new[] { output });
 
                 // Run is not relied on to signal failure itself; a missing output file after it
                 // returns is treated as failure, so any error it swallows still yields exit code
